@@ -83,7 +83,7 @@ namespace TalvaDor
 				int month 	= (int)(GetBits(7,  4));	// starts from 0
 				int year	= (int)(GetBits(11,11)) + 1900;
 
-				return new DateTime(year, month, day);
+				return new DateTime(year, month + 1, day);
 			}
 		}
 	}
