@@ -294,13 +294,11 @@ namespace TalvaDor
 		/// <returns>The 26 character product key stored in the licence</returns>
 		public string GetTrapezeLicense(int startBit)
 		{
-			byte[] tychoString = new byte[26];
 			StringBuilder keyStringBuilder = new StringBuilder();
 
 			for (int i = 0; i < 26; ++i)
 			{
-				tychoString[i] = (Byte)this.GetBits(startBit + i * 8, 8);
-				keyStringBuilder.Append((char)tychoString[i]);
+				keyStringBuilder.Append((char)(byte)this.GetBits(startBit + i * 8, 8));
 			}
 
 			return keyStringBuilder.ToString();
